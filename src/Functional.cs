@@ -16,6 +16,27 @@ public static partial class Functional
     }
 
     /// <summary>
+    /// This is the compiled name of the F# &gt;&gt;= operator, Result's bind: f runs only on an Ok
+    /// value, and an Error passes through.
+    /// </summary>
+    [System.Runtime.CompilerServices.SpecialName]
+    public static FSharpResult<b, c> op_GreaterGreaterEquals<a, c, b>(FSharpResult<a, c> result, Microsoft.FSharp.Core.FSharpFunc<a, FSharpResult<b, c>> f)
+    {
+        return ResultModule.Bind(f, result);
+    }
+
+    /// <summary>
+    /// Applies f to each item, folding from the right, so the result holds every Ok value in
+    /// order, or the leftmost Error.
+    /// </summary>
+    public static FSharpResult<b[], c> traverse<a, c, b>(Microsoft.FSharp.Core.FSharpFunc<a, FSharpResult<b, c>> f, a[] xs)
+    {
+        var folded = ArrayModule.FoldBack(new TraverseStep<a, c, b>(f), xs, FSharpResult<FSharpList<b>, c>.NewOk(FSharpList<b>.Empty));
+
+        return Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<FSharpList<b>, b[]>, FSharpResult<FSharpList<b>, c>>.InvokeFast(op_LessBangGreater<FSharpList<b>, b[], c>(), new ListToArray<b>(), folded);
+    }
+
+    /// <summary>
     /// Pairs each item with every later one, so n items give n*(n-1)/2 pairs in index order:
     /// [a,b,c] gives (a,b), (a,c), (b,c). Fewer than two items give an empty array.
     /// </summary>
@@ -33,6 +54,11 @@ public static partial class Functional
     {
         internal ResultMap()
         {
+        }
+
+        public override Microsoft.FSharp.Core.FSharpResult<b, c> Invoke(Microsoft.FSharp.Core.FSharpFunc<a, b> f, Microsoft.FSharp.Core.FSharpResult<a, c> result)
+        {
+            return ResultModule.Map(f, result);
         }
     }
 
@@ -79,6 +105,11 @@ public static partial class Functional
         {
             this.f = f;
         }
+
+        public override FSharpResult<FSharpList<b>, c> Invoke(a x, FSharpResult<FSharpList<b>, c> acc)
+        {
+            return Functional.op_GreaterGreaterEquals<b, c, FSharpList<b>>(f.Invoke(x), new PrependTo<c, b>(acc));
+        }
     }
 
     [Serializable]
@@ -86,6 +117,11 @@ public static partial class Functional
     {
         internal ListToArray()
         {
+        }
+
+        public override b[] Invoke(FSharpList<b> list)
+        {
+            return ListModule.ToArray(list);
         }
     }
 }

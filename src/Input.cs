@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Collections.Generic;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using System.Text.RegularExpressions;
@@ -11,6 +12,26 @@ static partial class Input {
   /// whitespace, so whitespace never yields a token.
   /// </summary>
   public static Regex pattern { get; } = Fns.regex(@"(\w+)|([^\w\s])");
+
+  /// <summary>
+  /// Codes of the tokens seen so far in this run, numbered from 1 in order of first appearance.
+  /// </summary>
+  static readonly Dictionary<string,int> codes = new Dictionary<string,int>();
+
+  /// <summary>
+  /// Folds case, so the same word in another case is the same token.
+  /// </summary>
+  public static string normalize(string token) {
+    return token.ToLowerInvariant(); }
+
+  /// <summary>
+  /// The same token gets the same code in every file of the run.
+  /// </summary>
+  public static int vectorize(string token) {
+    if(!codes.TryGetValue(token, out int code)) {
+      code = codes.Count + 1;
+      codes.Add(token, code); }
+    return code; }
 
   /// <summary>
   /// Each pair holds the token's code and its character offset in content; empty content gives an

@@ -23,9 +23,9 @@ public static class Output
           select 
             JsonRuntime.CreateRecord(
               new System.Tuple<string, Object>[] {
-                new System.Tuple<string, Object>("id", m.Id),
-                new System.Tuple<string, Object>("start", offsets[m.Start]),
-                new System.Tuple<string, Object>("end", offsets[Math.Min(offsets.Length - 1, m.End)])
+                new System.Tuple<string, Object>("id", m.mID),
+                new System.Tuple<string, Object>("start", offsets[m.start]),
+                new System.Tuple<string, Object>("end", offsets[Math.Min(offsets.Length - 1, m.endi)])
               },
               ""
             )
@@ -64,6 +64,19 @@ public static class Output
         ;
     }
     
+
+    public static void similarities(string[] names, IEnumerable<System.Tuple<System.Tuple<int, int>, double, Process.Match[], Process.Match[]>> result, int[] offsets) {
+      Console.WriteLine(jsonSimilarities(names, result, offsets).ToString());
+    }
+
+    /// <summary>
+    /// One line a pair, in the order given: the similarity and the two file names, tab-separated.
+    /// </summary>
+    public static void scores<TLeft, TRight, TOffsets>(string[] names, IEnumerable<System.Tuple<System.Tuple<int, int>, double, TLeft, TRight>> result, TOffsets offsets) {
+      foreach (var matchValue in result) {
+        Console.WriteLine("{0}\t{1}\t{2}", matchValue.Item2, names[matchValue.Item1.Item1], names[matchValue.Item1.Item2]);
+      }
+    }
 
     public static void full(string[] names, System.Tuple<System.Tuple<int, int>, double, Process.Match[], Process.Match[]>[] result, int[] offsets) {
       Func<string, string> encodedText = (path) => System.Convert.ToBase64String(

@@ -60,8 +60,8 @@ public static class Process
 		// examined. A (0, 0) pair is always appended, so empty input yields only that pair.
 		for (int i = 0; i <= offsets.Length - 2; i++)
 		{
-			// A token is yielded when it is masked, or when it or its successor is below 3.
-			if (mask[i] || tokens[i] < 3 || tokens[i + 1] < 3)
+			// A token is yielded when it is not masked, or when it or its successor is below 3.
+			if (!mask[i] || tokens[i] < 3 || tokens[i + 1] < 3)
 			{
 				yield return new Tuple<int, int>(tokens[i], offsets[i]);
 			}
@@ -85,8 +85,8 @@ public static class Process
 			Tuple<int, int, int, int> interval = isl[index];
 			int df = interval.Item4;
 			// df > 1 keeps only sequences found in two or more documents and keeps the uint cast
-			// non-negative. A group of 2 or less admits no interval.
-			if (df > 1 && (uint)df < group)
+			// non-negative. Group is the most documents a sequence may be shared by.
+			if (df > 1 && (uint)df <= group)
 			{
 				handleLargeSets(sa, lcp, da, similarities, interval);
 			}

@@ -10,6 +10,12 @@ public static partial class SACA {
     [System.Runtime.InteropServices.DllImport("GSACA/gsacak.so", EntryPoint = "gsacak_int")]
     public static extern int gsacak_int(int[] s, int[] SA, int[] LCP, int[] DA, int n, int k);
 
+    // GSACA-K takes 0 as the end of the whole text and 1 as the end of each document; 2 stands in
+    // for an empty file, so every token code is raised above these.
+    public const int corpusSeparator = 0;
+    public const int fileSeparator = 1;
+    public const int dummyToken = 2;
+
 
     public static FSharpResult<Tuple<int, int>[], String> concatenate(Tuple<int, int>[][] collection)
     {

@@ -200,6 +200,18 @@ public static class Suffixes {
   [CompilationMapping(SourceConstructFlags.ObjectType)]
   public partial class DuplicateSuffix : IComparer<Item> {
     internal int last;
+
+    public DuplicateSuffix(int last) {
+      this.last = last;
+    }
+
+    /// <summary>
+    /// Compares a stack item's start with the document's previous suffix; the searched item is
+    /// not used.
+    /// </summary>
+    public int Compare(Item x, Item y) {
+      return Operators.Compare(x._i, this.last);
+    }
   }
 
 
