@@ -16,7 +16,7 @@ public static class Process
 		Tuple<int[], int[]> unzipped = ArrayModule.Unzip(data);
 		int[] tokens = unzipped.Item1;
 		int[] offsets = unzipped.Item2;
-		Tuple<int[], int[], int[]> arrays = SACA.du(tokens);
+		Tuple<int[], int[], int[]> arrays = SACA.suffixArrays(tokens);
 		int[] sa = arrays.Item1;
 		int[] lcp = arrays.Item2;
 		int[] da = arrays.Item3;
@@ -74,7 +74,7 @@ public static class Process
 		Tuple<int[], int[]> unzipped = ArrayModule.Unzip(filteredData);
 		int[] tokens = unzipped.Item1;
 		int[] offsets = unzipped.Item2;
-		Tuple<int[], int[], int[]> arrays = SACA.du(tokens);
+		Tuple<int[], int[], int[]> arrays = SACA.suffixArrays(tokens);
 		int[] sa = arrays.Item1;
 		int[] lcp = arrays.Item2;
 		int[] da = arrays.Item3;

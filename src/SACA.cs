@@ -92,7 +92,7 @@ public static partial class SACA {
 
 
 
-    public static Tuple<int[], int[], int[]> du(int[] tokens)
+    public static Tuple<int[], int[], int[]> suffixArrays(int[] tokens)
     {
         if (tokens == null)
         {
@@ -114,14 +114,14 @@ public static partial class SACA {
 
         // Alphabet size passed to the native sort is one above the largest token, e.g. a maximum
         // of 9 gives k = 10.
-        int num = (int)(max + 1);
+        int k = max + 1;
 
         int n = tokens.Length;
         int[] SAr = new int[n];
         int[] DAr = new int[n];
         int[] LCPr = new int[n + 1];
 
-        int r = gsacak_int(tokens, SAr, LCPr, DAr, n, num);
+        gsacak_int(tokens, SAr, LCPr, DAr, n, k);
 
 
         return new Tuple<int[], int[], int[]>(SAr, LCPr, DAr);

@@ -44,7 +44,7 @@ public class RuleTests
     [Fact]
     public void SuffixesCountEachDocumentOnceAndReportOnlyLocalMaxima()
     {
-        var arrays = SACA.du(Data("e f g e", "f", "f g", "g e f").Select(t => t.Item1).ToArray());
+        var arrays = SACA.suffixArrays(Data("e f g e", "f", "f g", "g e f").Select(t => t.Item1).ToArray());
         var (lcp, da) = (arrays.Item2, arrays.Item3);
         var intervals = Suffixes.suffixes(lcp, da, 4);
 
