@@ -21,10 +21,10 @@ public static class Process
 		int[] lcp = arrays.Item2;
 		int[] da = arrays.Item3;
 		bool[] mask = ArrayModule.ZeroCreate<bool>(tokens.Length);
-		Tuple<int, int, int, int>[] isl = Suffixes.suffixes<int>(lcp, da, docCount);
-		for (int index = 0; index < isl.Length; index++)
+		Tuple<int, int, int, int>[] intervals = Suffixes.suffixes<int>(lcp, da, docCount);
+		for (int index = 0; index < intervals.Length; index++)
 		{
-			Tuple<int, int, int, int> interval = isl[index];
+			Tuple<int, int, int, int> interval = intervals[index];
 			int lcpIndex = interval.Item3;
 			int last = interval.Item2;
 			int first = interval.Item1;
@@ -43,11 +43,11 @@ public static class Process
 	{
 		for (int i = first; i <= last; i++)
 		{
-			int sai = sa[i];
+			int start = sa[i];
 			// Marks the interval's common prefix, lcp[lcpIndex] tokens from each suffix start.
 			// Example: start 10 with length 3 marks 10, 11 and 12. A length of 0 marks nothing.
-			int lcpj1 = sa[i] + lcp[lcpIndex] - 1;
-			for (int p = sai; p <= lcpj1; p++)
+			int end = sa[i] + lcp[lcpIndex] - 1;
+			for (int p = start; p <= end; p++)
 			{
 				mask[p] = true;
 			}
@@ -57,7 +57,8 @@ public static class Process
 	private static IEnumerable<Tuple<int, int>> keptTokens(int[] tokens, int[] offsets, bool[] mask)
 	{
 		// The loop stops at Length - 2 because tokens[i + 1] is read, so the last pair is never
-		// examined. A (0, 0) pair is always appended, so empty input yields only that pair.
+		// examined. A corpus separator at offset 0 is always appended, so empty input yields only
+		// that pair.
 		for (int i = 0; i <= offsets.Length - 2; i++)
 		{
 			// A token is yielded when it is not masked, or when it or its successor is below 3.
@@ -66,7 +67,7 @@ public static class Process
 				yield return new Tuple<int, int>(tokens[i], offsets[i]);
 			}
 		}
-		yield return new Tuple<int, int>(0, 0);
+		yield return new Tuple<int, int>(SACA.corpusSeparator, 0);
 	}
 
 	public static Dictionary<Tuple<int, int>, Similarity> detect(uint group, int docCount, Tuple<int, int>[] filteredData)
@@ -79,10 +80,10 @@ public static class Process
 		int[] lcp = arrays.Item2;
 		int[] da = arrays.Item3;
 		Dictionary<Tuple<int, int>, Similarity> similarities = new Dictionary<Tuple<int, int>, Similarity>();
-		Tuple<int, int, int, int>[] isl = Suffixes.suffixes<int>(lcp, da, docCount);
-		for (int index = 0; index < isl.Length; index++)
+		Tuple<int, int, int, int>[] intervals = Suffixes.suffixes<int>(lcp, da, docCount);
+		for (int index = 0; index < intervals.Length; index++)
 		{
-			Tuple<int, int, int, int> interval = isl[index];
+			Tuple<int, int, int, int> interval = intervals[index];
 			int df = interval.Item4;
 			// df > 1 keeps only sequences found in two or more documents and keeps the uint cast
 			// non-negative. Group is the most documents a sequence may be shared by.
@@ -157,12 +158,12 @@ public static class Process
 			// The comparison is strict, so a total equal to threshold is dropped.
 			if (x.Value.total > threshold)
 			{
-				Tuple<Match[], double> patternInput = inner(scoring, x.Value.matches1);
-				double sc1 = patternInput.Item2;
-				Match[] cm1 = patternInput.Item1;
-				Tuple<Match[], double> patternInput0 = inner(scoring, x.Value.matches2);
-				double sc2 = patternInput0.Item2;
-				Match[] cm2 = patternInput0.Item1;
+				Tuple<Match[], double> side1 = inner(scoring, x.Value.matches1);
+				double sc1 = side1.Item2;
+				Match[] cm1 = side1.Item1;
+				Tuple<Match[], double> side2 = inner(scoring, x.Value.matches2);
+				double sc2 = side2.Item2;
+				Match[] cm2 = side2.Item1;
 				// The pair's score is the mean of the two sides' scores.
 				collapsed.Add(new Tuple<TKey, double, Match[], Match[]>(x.Key, (sc1 + sc2) / 2.0, cm1, cm2));
 			}
@@ -287,20 +288,20 @@ public static class Process
 		/// </summary>
 		private int compareFields(Match other)
 		{
-			int num = compareInts(this.idField, other.idField);
-			if (num != 0)
+			int order = compareInts(this.idField, other.idField);
+			if (order != 0)
 			{
-				return num;
+				return order;
 			}
-			num = compareInts(this.dfField, other.dfField);
-			if (num != 0)
+			order = compareInts(this.dfField, other.dfField);
+			if (order != 0)
 			{
-				return num;
+				return order;
 			}
-			num = compareInts(this.startField, other.startField);
-			if (num != 0)
+			order = compareInts(this.startField, other.startField);
+			if (order != 0)
 			{
-				return num;
+				return order;
 			}
 			return compareInts(this.endiField, other.endiField);
 		}
@@ -334,12 +335,12 @@ public static class Process
 
 		public int GetHashCode(IEqualityComparer comp)
 		{
-			int num = 0;
-			num = -1640531527 + (this.endiField + ((num << 6) + (num >> 2)));
-			num = -1640531527 + (this.startField + ((num << 6) + (num >> 2)));
-			num = -1640531527 + (this.dfField + ((num << 6) + (num >> 2)));
-			num = -1640531527 + (this.idField + ((num << 6) + (num >> 2)));
-			return num;
+			int hash = 0;
+			hash = -1640531527 + (this.endiField + ((hash << 6) + (hash >> 2)));
+			hash = -1640531527 + (this.startField + ((hash << 6) + (hash >> 2)));
+			hash = -1640531527 + (this.dfField + ((hash << 6) + (hash >> 2)));
+			hash = -1640531527 + (this.idField + ((hash << 6) + (hash >> 2)));
+			return hash;
 		}
 
 		public sealed override int GetHashCode()
@@ -433,23 +434,23 @@ public static class Process
 		/// </summary>
 		private int compareFields(Similarity other, IComparer comp)
 		{
-			int num;
+			int order;
 			if (this.totalField < other.totalField)
 			{
-				num = -1;
+				order = -1;
 			}
 			else
 			{
-				num = this.totalField > other.totalField ? 1 : 0;
+				order = this.totalField > other.totalField ? 1 : 0;
 			}
-			if (num != 0)
+			if (order != 0)
 			{
-				return num;
+				return order;
 			}
-			num = ((IStructuralComparable)this.matches1Field).CompareTo(other.matches1Field, comp);
-			if (num != 0)
+			order = ((IStructuralComparable)this.matches1Field).CompareTo(other.matches1Field, comp);
+			if (order != 0)
 			{
-				return num;
+				return order;
 			}
 			return ((IStructuralComparable)this.matches2Field).CompareTo(other.matches2Field, comp);
 		}
@@ -480,11 +481,11 @@ public static class Process
 
 		public int GetHashCode(IEqualityComparer comp)
 		{
-			int num = 0;
-			num = -1640531527 + (((IStructuralEquatable)this.matches2Field).GetHashCode(comp) + ((num << 6) + (num >> 2)));
-			num = -1640531527 + (((IStructuralEquatable)this.matches1Field).GetHashCode(comp) + ((num << 6) + (num >> 2)));
-			num = -1640531527 + (this.totalField + ((num << 6) + (num >> 2)));
-			return num;
+			int hash = 0;
+			hash = -1640531527 + (((IStructuralEquatable)this.matches2Field).GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+			hash = -1640531527 + (((IStructuralEquatable)this.matches1Field).GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+			hash = -1640531527 + (this.totalField + ((hash << 6) + (hash >> 2)));
+			return hash;
 		}
 
 		public sealed override int GetHashCode()
