@@ -31,10 +31,8 @@ public static class Suffixes {
     }
 
     public override string ToString() {
-      PrintfFormat<FSharpFunc<Item, string>, Unit, string, string, Suffixes.Item> _f = new
-        PrintfFormat<FSharpFunc<Item, string>, Unit, string, string, Suffixes.Item>("%+A");
-      Item _x = this;
-      return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Item, string>>(_f).Invoke(_x);
+      return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<Item, string>>(
+        new PrintfFormat<FSharpFunc<Item, string>, Unit, string, string, Suffixes.Item>("%+A")).Invoke(this);
     }
 
     /// <summary>
@@ -85,7 +83,7 @@ public static class Suffixes {
     public int CompareTo(object obj, System.Collections.IComparer comp) {
       Item _obj = (Item) obj;
       if ((object) this != null) {
-        if ((Item) obj != null) {
+        if (_obj != null) {
           int _out =
             Operators.Compare(this._i, _obj._i);
           if (_out < 0) {
@@ -113,7 +111,7 @@ public static class Suffixes {
         }
       }
       else {
-        if ((Item) obj != null) {
+        if (_obj != null) {
           return -1;
         }
       }
@@ -140,10 +138,9 @@ public static class Suffixes {
       if ((object) this != null) {
         Suffixes.Item _obj = obj as Suffixes.Item;
         if (_obj != null) {
-          Suffixes.Item _x1 = (Suffixes.Item) _obj;
-          if (this._i == _x1._i) {
-            if (this._k == _x1._k) {
-              return (this._df == _x1._df);
+          if (this._i == _obj._i) {
+            if (this._k == _obj._k) {
+              return (this._df == _obj._df);
             }
             else {
               return false;
@@ -158,7 +155,7 @@ public static class Suffixes {
         }
       }
       else {
-        return ((object) obj) == null;
+        return obj == null;
       }
     }
     public bool Equals(Suffixes.Item obj) {
@@ -181,13 +178,13 @@ public static class Suffixes {
         }
       }
       else {
-        return ((object) obj) == null;
+        return obj == null;
       }
     }
     public sealed override bool Equals(object obj) {
       Suffixes.Item _obj = obj as Suffixes.Item;
       if (_obj != null) {
-        return this.Equals((Suffixes.Item) _obj);
+        return this.Equals(_obj);
       }
       else {
         return false;
@@ -225,19 +222,19 @@ public static class Suffixes {
     Action<Item> push = item => stack.Add(item);
     Action pop = () => stack.RemoveAt(stack.Count - 1);
     Action<int> decDf = docid => {
-      int _out =
+      int _found =
         stack.BinarySearch(top(), new Suffixes.DuplicateSuffix(lastSuffix[docid]));
-      int _num1;
-      if (_out < 0) {
+      int _index;
+      if (_found < 0) {
         // A miss returns the complement of the insertion point, and one less picks the item just
         // below it. For example, -3 gives insertion point 2 and index 1.
-        _num1 = ~_out - 1;
+        _index = ~_found - 1;
       }
       else {
-        _num1 = _out;
+        _index = _found;
       }
-      Item _arg3 = stack[_num1];
-      stack[_num1] = new Item(_arg3._i, _arg3._k, stack[_num1]._df - 1);
+      Item _item = stack[_index];
+      stack[_index] = new Item(_item._i, _item._k, stack[_index]._df - 1);
     };
 
     // The bottom item points at lcp[0]. Popping stops there only while lcp[j+1] is not less than
