@@ -100,10 +100,10 @@ public static class Detector
             if (type.Value.IsSource)
                 return function((Tuple<int, int>[] x) => x);
 
-            return function((Tuple<int, int>[] data1) => Process.exclude(data.Length, data1));
+            return function((Tuple<int, int>[] tokens) => Process.exclude(data.Length, tokens));
         }
 
-        return function((Tuple<int, int>[] data1) => Process.exclude(data.Length, data1));
+        return function((Tuple<int, int>[] tokens) => Process.exclude(data.Length, tokens));
     }
 
     public static FSharpFunc<Dictionary<T, Similarity>, Tuple<T, double, Match[], Match[]>[]> collapse<T>(ParseResults<LsArguments> result)
@@ -113,11 +113,11 @@ public static class Detector
         // Only an explicit Frequency of false scores a match by its length n alone. Otherwise n is
         // divided by df squared, so n = 12 and df = 2 score 3.
         var scoring = option is FSharpOption<bool> value && !value.Value ? curried((n, df) => n) : curried((n, df) => n / Math.Pow(df, 2));
-        var option1 = result.TryGetResult(argument<int>("Threshold"), null);
+        var thresholdOption = result.TryGetResult(argument<int>("Threshold"), null);
 
-        if (option1 is FSharpOption<int> value1)
+        if (thresholdOption is FSharpOption<int> given)
         {
-            var threshold = value1.Value;
+            var threshold = given.Value;
 
             return function((Dictionary<T, Similarity> similarities) => Process.collapse<T>(threshold, scoring, similarities));
         }
@@ -136,10 +136,10 @@ public static class Detector
             switch (mode.Value.Tag)
             {
                 case UsageMode.Tags.Similarities:
-                    return writer<T>(formatter((results, offsets) => Output.similarities(data, (IEnumerable<Clone>)results, offsets)));
+                    return writer<T>(formatter((results, offsets) => Output.similarities(data, results, offsets)));
 
                 case UsageMode.Tags.Scores:
-                    return writer<T>(formatter((results, offsets) => Output.scores<Match[], Match[], int[]>(data, (IEnumerable<Clone>)results, offsets)));
+                    return writer<T>(formatter((results, offsets) => Output.scores<Match[], Match[], int[]>(data, results, offsets)));
             }
         }
 
@@ -150,9 +150,9 @@ public static class Detector
 
     public static FSharpResult<Tuple<int, int>[], string> preprocess(string[] data)
     {
-        Tuple<int, int>[][] data1 = data.Select(content => Input.tokenize(content)).ToArray();
+        Tuple<int, int>[][] tokens = data.Select(content => Input.tokenize(content)).ToArray();
 
-        return SACA.concatenate(data1);
+        return SACA.concatenate(tokens);
     }
 
     [EntryPoint]
@@ -168,9 +168,9 @@ public static class Detector
 
         var detected = ResultModule.Map(function((Tuple<int, int>[] data) =>
         {
-            var detect_result = detect(result).Invoke(data);
+            var similarities = detect(result).Invoke(data);
 
-            return collapse<Tuple<int, int>>(result).Invoke(detect_result);
+            return collapse<Tuple<int, int>>(result).Invoke(similarities);
         }), filtered);
 
         // Both Results are handed over, so an Error from reading reaches output through Map
