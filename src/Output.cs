@@ -41,12 +41,12 @@ public static class Output
         return 
           JsonValue.NewArray(
             (
-                from matchValue in result
-                let b = matchValue.Item1.Item2
-                let a = matchValue.Item1.Item1
-                let s = matchValue.Item2
-                let mb = matchValue.Item4
-                let ma = matchValue.Item3
+                from clone in result
+                let b = clone.Item1.Item2
+                let a = clone.Item1.Item1
+                let s = clone.Item2
+                let mb = clone.Item4
+                let ma = clone.Item3
                 select JsonRuntime.CreateRecord(
                   new System.Tuple<string, Object>[] {
                     new System.Tuple<string, Object>("similarity", System.Convert.ToDecimal(s)),
@@ -73,8 +73,8 @@ public static class Output
     /// One line a pair, in the order given: the similarity and the two file names, tab-separated.
     /// </summary>
     public static void scores<TLeft, TRight, TOffsets>(string[] names, IEnumerable<System.Tuple<System.Tuple<int, int>, double, TLeft, TRight>> result, TOffsets offsets) {
-      foreach (var matchValue in result) {
-        Console.WriteLine("{0}\t{1}\t{2}", matchValue.Item2, names[matchValue.Item1.Item1], names[matchValue.Item1.Item2]);
+      foreach (var clone in result) {
+        Console.WriteLine("{0}\t{1}\t{2}", clone.Item2, names[clone.Item1.Item1], names[clone.Item1.Item2]);
       }
     }
 
@@ -86,7 +86,7 @@ public static class Output
       // files in no pair are left out.
       var files = 
         JsonValue.NewRecord(
-          (from possible in result.SelectMany((matchValue) => new int[] { matchValue.Item1.Item1, matchValue.Item1.Item2 }).Select((index) => names[index]).Distinct() select new System.Tuple<string, JsonValue>(possible, JsonValue.NewString(encodedText(possible)))).ToArray()  
+          (from name in result.SelectMany((clone) => new int[] { clone.Item1.Item1, clone.Item1.Item2 }).Select((index) => names[index]).Distinct() select new System.Tuple<string, JsonValue>(name, JsonValue.NewString(encodedText(name)))).ToArray()  
         )
       ;
       var similarities = jsonSimilarities(names, result, offsets);
