@@ -46,7 +46,7 @@ public static class Process
 			int start = sa[i];
 			// Marks the interval's common prefix, lcp[lcpIndex] tokens from each suffix start.
 			// Example: start 10 with length 3 marks 10, 11 and 12. A length of 0 marks nothing.
-			int end = sa[i] + lcp[lcpIndex] - 1;
+			int end = start + lcp[lcpIndex] - 1;
 			for (int p = start; p <= end; p++)
 			{
 				mask[p] = true;

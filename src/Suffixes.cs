@@ -234,7 +234,7 @@ public static class Suffixes {
         _index = _found;
       }
       Item _item = stack[_index];
-      stack[_index] = new Item(_item._i, _item._k, stack[_index]._df - 1);
+      stack[_index] = new Item(_item._i, _item._k, _item._df - 1);
     };
 
     // The bottom item points at lcp[0]. Popping stops there only while lcp[j+1] is not less than
